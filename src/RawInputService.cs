@@ -37,7 +37,7 @@ internal sealed class RawInputService
         uint size = 0, headerSize = (uint)Marshal.SizeOf<RAWINPUTHEADER>();
         // The first call passes no buffer so that only the required size is written to size; a
         // nonzero return or zero size means the handle gave nothing to read.
-        if (GetRawInputData(lParam, RID_INPUT, nint.Zero, ref size, headerSize) != 0 || size == 0) return null;
+        if (GetRawInputData(lParam, RID_INPUT, IntPtr.Zero, ref size, headerSize) != 0 || size == 0) return null;
         var buffer = Marshal.AllocHGlobal((int)size);
         try
         {
@@ -48,7 +48,7 @@ internal sealed class RawInputService
             var name = GetDeviceName(header.hDevice);
             // The device-specific payload starts right after the header, so the header size is the
             // offset for both keyboard and HID data.
-            var dataPtr = nint.Add(buffer, Marshal.SizeOf<RAWINPUTHEADER>());
+            var dataPtr = IntPtr.Add(buffer, Marshal.SizeOf<RAWINPUTHEADER>());
             if (header.dwType == RIM_TYPEKEYBOARD)
             {
                 var keyboard = Marshal.PtrToStructure<RAWKEYBOARD>(dataPtr);
@@ -74,7 +74,7 @@ internal sealed class RawInputService
                 int total = (int)totalLong;
                 var bytes = new byte[total];
                 // The HID report bytes follow the two-field HID header inside the payload.
-                if (total > 0) Marshal.Copy(nint.Add(dataPtr, Marshal.SizeOf<RAWHIDHEADER>()), bytes, 0, total);
+                if (total > 0) Marshal.Copy(IntPtr.Add(dataPtr, Marshal.SizeOf<RAWHIDHEADER>()), bytes, 0, total);
                 return new RawInputEventArgs { Type = header.dwType, DeviceHandle = header.hDevice, DeviceName = name, HidBytes = bytes, HidReportSize = hid.dwSizeHid, HidReportCount = hid.dwCount };
             }
             return null;
@@ -87,7 +87,7 @@ internal sealed class RawInputService
         uint size = 0;
         // This call only asks for the name length, measured in characters because of the Unicode
         // import, so its return value is ignored.
-        _ = GetRawInputDeviceInfo(device, RIDI_DEVICENAME, nint.Zero, ref size);
+        _ = GetRawInputDeviceInfo(device, RIDI_DEVICENAME, IntPtr.Zero, ref size);
         if (size == 0) return "Input device";
         // One extra character leaves room for the terminating null.
         var sb = new StringBuilder((int)size + 1);
