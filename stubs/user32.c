@@ -13,6 +13,7 @@ typedef struct { uint32_t dwType, dwSize; uintptr_t hDevice, wParam; } RAWINPUTH
 typedef struct { uint16_t MakeCode, Flags, Reserved, VKey; uint32_t Message, ExtraInformation; } RAWKEYBOARD;
 typedef struct { uint16_t usUsagePage, usUsage; uint32_t dwFlags; uintptr_t hwndTarget; } RAWINPUTDEVICE;
 
+/* The raw-input types, which also serve as the two devices' handles. */
 #define KEYBOARD 1
 #define HID 2
 static const char *names[] = { "", "\\\\?\\HID#STUB_KEYBOARD", "\\\\?\\HID#STUB_HID" };
