@@ -22,7 +22,8 @@ typedef struct { FILE *feed; unsigned long hwnd; } Reader;
 
 /* A client message carries 32 bits a field, too few for a pointer, so a raw-input handle is a slot
    number; a slot is reused after as many inputs as there are slots. */
-static RAWINPUTHEADER *slots[1024];
+#define SLOTS 1024
+static RAWINPUTHEADER *slots[SLOTS];
 static unsigned next_slot;
 
 static long record(uint32_t type, const void *data, size_t size)
@@ -30,7 +31,7 @@ static long record(uint32_t type, const void *data, size_t size)
     RAWINPUTHEADER *rec = malloc(sizeof *rec + size);
     *rec = (RAWINPUTHEADER){ type, sizeof *rec + size, type, 0 };
     memcpy(rec + 1, data, size);
-    unsigned slot = __atomic_fetch_add(&next_slot, 1, __ATOMIC_RELAXED) % 1024;
+    unsigned slot = __atomic_fetch_add(&next_slot, 1, __ATOMIC_RELAXED) % SLOTS;
     free(__atomic_exchange_n(&slots[slot], rec, __ATOMIC_ACQ_REL));
     return slot + 1;
 }
@@ -94,7 +95,7 @@ int RegisterRawInputDevices(const RAWINPUTDEVICE *devices, unsigned count, unsig
 
 unsigned GetRawInputData(uintptr_t raw_input, unsigned command, void *data, unsigned *size, unsigned header_size)
 {
-    RAWINPUTHEADER *handle = raw_input - 1 < 1024 ? slots[raw_input - 1] : NULL;
+    RAWINPUTHEADER *handle = raw_input - 1 < SLOTS ? slots[raw_input - 1] : NULL;
     if (!handle || header_size != sizeof *handle) return (unsigned)-1;
     if (!data)
     {
