@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using Microsoft.Win32;
 using System.Windows.Forms;
-using MTFnKeyMapper2026;
-
 
 namespace MTFnKeyMapper2026;
 
