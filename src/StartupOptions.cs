@@ -20,10 +20,10 @@ public sealed class StartupOptions
         };
 
         // Only the first --profile= argument counts; later ones are ignored.
-        var profilePrefix = args.FirstOrDefault(a => a.StartsWith("--profile=", StringComparison.OrdinalIgnoreCase));
+        var profileArg = args.FirstOrDefault(a => a.StartsWith("--profile=", StringComparison.OrdinalIgnoreCase));
         // Text after the prefix is trimmed and stripped of surrounding quotes, so --profile="Work"
         // gives Work; a bare --profile= gives an empty name, not null.
-        if (profilePrefix is not null) options.ProfileName = profilePrefix.Substring("--profile=".Length).Trim().Trim('"');
+        if (profileArg is not null) options.ProfileName = profileArg.Substring("--profile=".Length).Trim().Trim('"');
         return options;
     }
 }
